@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Web.UI.WebControls;
 using ICSharpCode.SharpZipLib;
-using GBPVR.Globals;
 
 namespace gbweb
 {

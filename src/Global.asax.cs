@@ -121,6 +121,14 @@ namespace gbweb
 			}
 		}
 
+		// Mono's URL authorization takes a signed-in user with an empty name (an automatic login) for
+		// an anonymous one; as on .NET, a signed-in user passes web.config's rule.
+		protected void Application_PostAuthenticateRequest(Object sender, EventArgs e)
+		{
+			if (Request.IsAuthenticated)
+				Context.SkipAuthorization = true;
+		}
+
 		protected void Application_Error(Object sender, EventArgs e)
 		{
 			Logger.Error(Server.GetLastError().ToString());

@@ -71,7 +71,6 @@ namespace gbweb
 		private void InitializeComponent()
 		{    
 			LoginButton.Click += new System.EventHandler(this.LoginButton_Click);
-			this.ID = "LoginButton";
 			this.Load += new System.EventHandler(this.Page_Load);
 		}
 

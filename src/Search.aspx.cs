@@ -23,7 +23,7 @@ namespace gbweb
 
 		private void Page_Load(object sender, System.EventArgs e)
 		{
-			GBPVR.Public.Schedule schedule = Global.Schedule;
+			Schedule schedule = Global.Schedule;
 
 			System.Collections.IList channels = schedule.GetListingsForTimePeriod(DateTime.Now, DateTime.Now);
 			foreach (GBPVR.Public.Channel channel in channels)
