@@ -55,6 +55,7 @@ http {
 		location / {
 			fastcgi_split_path_info ^(.+?\.(?:ashx|aspx))(/.*)$;
 			include /etc/nginx/fastcgi_params;
+			fastcgi_param HTTP_HOST \$http_host;
 			fastcgi_param PATH_INFO \$fastcgi_path_info;
 			fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
 			fastcgi_pass 127.0.0.1:$((port + 2));

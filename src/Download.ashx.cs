@@ -130,7 +130,7 @@ namespace gbweb
             {
                 case (int)InternalFiles.Log:
                     progexe = typeof(ScheduledRecording).Assembly.GetModules()[0].FullyQualifiedName;
-                    progexe = progexe.Substring(0, progexe.LastIndexOf(@"\"));
+                    progexe = Path.GetDirectoryName(progexe);
                     string logfile = System.AppDomain.CurrentDomain.FriendlyName + ".log";
                     file = Path.Combine(progexe, logfile);
                     formattype = "text/plain";
@@ -161,7 +161,7 @@ namespace gbweb
                     rangeability = false;
                     break;
                 case (int)InternalFiles.ChannelIcon:
-                    string iconFolder = Path.GetFullPath(Path.Combine(Global.Settings.GetInstallDir(), "media\\ChannelLogos\\"));
+                    string iconFolder = Path.GetFullPath(Path.Combine(Global.Settings.GetInstallDir(), "media", "ChannelLogos") + Path.DirectorySeparatorChar);
                     string iconFile = Path.GetFullPath(Path.Combine(iconFolder, path));
                     if (iconFile.StartsWith(iconFolder, StringComparison.OrdinalIgnoreCase))
                         file = iconFile;

@@ -329,7 +329,7 @@ namespace gbweb
                     {
 						if (channelIconPath == null)
 						{
-							channelIconPath = System.IO.Path.Combine(Global.Settings.GetInstallDir(), @"media\ChannelLogos");
+							channelIconPath = System.IO.Path.Combine(Global.Settings.GetInstallDir(), "media", "ChannelLogos");
 							channelIconExtensions = Global.Settings.channelIconExtensions.Split(',');
 						}
                     }
