@@ -94,14 +94,14 @@ namespace gbweb
 			string destination = FormsAuthentication.GetRedirectUrl(username, persistCookie);
 			
 			Uri uriDestination = new Uri(Request.Url, destination);
-			if ( Username.Value.Length == 0 && String.Compare(uriDestination.LocalPath, Request.ApplicationPath + "/Admin.aspx", true) == 0 ) 
+			if ( Username.Value.Length == 0 && String.Compare(uriDestination.LocalPath, Request.ApplicationPath.TrimEnd('/') + "/Admin.aspx", true) == 0 ) 
 				return;
 			
 			if (
-				String.Compare(uriDestination.LocalPath, Request.ApplicationPath + "/Default.aspx", true) == 0 ||
-				String.Compare(uriDestination.LocalPath, Request.ApplicationPath + "/Logout.aspx", true) == 0
+				String.Compare(uriDestination.LocalPath, Request.ApplicationPath.TrimEnd('/') + "/Default.aspx", true) == 0 ||
+				String.Compare(uriDestination.LocalPath, Request.ApplicationPath.TrimEnd('/') + "/Logout.aspx", true) == 0
 				) 
-				destination = Request.ApplicationPath + "/Guide.aspx";
+				destination = Request.ApplicationPath.TrimEnd('/') + "/Guide.aspx";
 
 			if ( Username.Value.Length == 0 )
 				Logger.Info("Automatic login from " + Request.UserHostAddress);

@@ -1,0 +1,7 @@
+#!/usr/bin/env bash
+# Builds the site, the stand-ins and the tests, then runs the tests under Mono (they start the site
+# themselves, as start.sh does, on free ports).
+set -eu
+cd "$(dirname "$0")"
+dotnet build tests/gbweb.Tests/gbweb.Tests.csproj -nologo -v quiet
+mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe" tests/gbweb.Tests/bin/gbweb.Tests.dll
