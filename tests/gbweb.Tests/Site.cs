@@ -171,14 +171,14 @@ namespace gbweb.Tests
 			{
 				string name = Attribute(input.Value, "name"), type = Attribute(input.Value, "type") ?? "text";
 				bool box = type == "checkbox" || type == "radio";
-				if (name != null && (!box || input.Value.Contains("checked")))
+				if (name != null && (!box || Attribute(input.Value, "checked") != null))
 					Add(form, name, Attribute(input.Value, "value") ?? (box ? "on" : ""));
 			}
 			foreach (Match select in Regex.Matches(Html, "<select[^>]*name=\"([^\"]*)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
 			{
 				MatchCollection options = Regex.Matches(select.Groups[2].Value, "<option([^>]*)>");
 				foreach (Match option in options)
-					if (option.Value.Contains("selected"))
+					if (Attribute(option.Value, "selected") != null)
 						Add(form, select.Groups[1].Value, Attribute(option.Value, "value"));
 				if (!form.ContainsKey(select.Groups[1].Value) && options.Count > 0 && !select.Value.Contains("multiple"))
 					Add(form, select.Groups[1].Value, Attribute(options[0].Value, "value"));
