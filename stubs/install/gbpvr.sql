@@ -46,7 +46,7 @@ INSERT INTO genre SELECT DISTINCT value FROM SHOW, json_each('["' || replace(gen
 -- Recordings: one in each status, and rules of each repeating type.
 CREATE TEMP TABLE PICK(name TEXT, channel_oid INTEGER, time TEXT, status INTEGER, quality INTEGER);
 INSERT INTO PICK VALUES ('Evening News', 1, 'past', 2, 0), ('Quiz Night', 1, 'past', 2, 2), (NULL, 2, 'now', 1, 1),
-	('The Long Road', 3, 'past', 3, 1), ('Kitchen Rescue', 2, 'past', 6, 1), ('City Stories', 1, 'next', 0, 1),
+	('The Long Road', 3, 'past', 3, 1), ('Kitchen Rescue', 2, 'past', 6, 1), (NULL, 1, 'next', 0, 1),
 	('Match of the Week', 4, 'next', 5, 3);
 WITH now(t) AS (SELECT datetime('now', 'localtime')),
 found AS (SELECT k.status, k.quality, p.*, row_number() OVER (PARTITION BY k.rowid

@@ -42,7 +42,7 @@ namespace gbweb.Tests
 			List<string> times = HeaderTimes(browser.Html);
 			Assert.Equal(new[] { 4, 8 }, new[] { times.Distinct().Count(), times.Count });
 			DateTime start = DateTime.Parse(times[0]);
-			Assert.Contains("listingr inprogress", browser.Html);
+			Assert.Contains("listingr pending", browser.Html);
 			Assert.Contains("SearchResults.aspx?listChannels=7", browser.Html);
 			Assert.Matches("<a href=\"Details.aspx\\?id=\\d+\" onclick=\"EditPop\\(this.href,'Add2'\\);return false;\">", browser.Html);
 

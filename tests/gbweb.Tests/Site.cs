@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -111,7 +112,7 @@ namespace gbweb.Tests
 	public class Browser
 	{
 		readonly Site site;
-		public readonly CookieContainer Cookies = new CookieContainer();
+		public readonly Dictionary<string, string> Cookies = new Dictionary<string, string>();
 		public bool FollowRedirects = true;
 		public int Status;
 		public string Url, Html;
@@ -128,36 +129,54 @@ namespace gbweb.Tests
 			return Send(path, null, range);
 		}
 
+		/// <summary>
+		/// Sends the request, and follows redirects unless told not to. Cookies are kept here:
+		/// Mono's client splits a cookie whose value holds commas.
+		/// </summary>
 		public string Send(string path, string form, string range = null)
 		{
 			Uri uri = path.StartsWith("http") ? new Uri(path) : new Uri(new Uri("http://127.0.0.1:" + site.Port + "/"), path);
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
-			request.CookieContainer = Cookies;
-			request.AllowAutoRedirect = FollowRedirects;
-			if (range != null)
-				request.AddRange(long.Parse(range.Split('-')[0]), long.Parse(range.Split('-')[1]));
-			if (form != null)
+			for (int redirects = 0; ; redirects++)
 			{
-				request.Method = "POST";
-				request.ContentType = "application/x-www-form-urlencoded";
-				byte[] data = Encoding.ASCII.GetBytes(form);
-				using (Stream stream = request.GetRequestStream())
-					stream.Write(data, 0, data.Length);
+				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
+				request.AllowAutoRedirect = false;
+				request.Headers["Cookie"] = string.Join("; ", Cookies.Select(cookie => cookie.Key + "=" + cookie.Value));
+				if (range != null)
+					request.AddRange(long.Parse(range.Split('-')[0]), long.Parse(range.Split('-')[1]));
+				if (form != null)
+				{
+					request.Method = "POST";
+					request.ContentType = "application/x-www-form-urlencoded";
+					byte[] data = Encoding.ASCII.GetBytes(form);
+					using (Stream stream = request.GetRequestStream())
+						stream.Write(data, 0, data.Length);
+				}
+				HttpWebResponse response;
+				try { response = (HttpWebResponse)request.GetResponse(); }
+				catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
+				using (response)
+				using (MemoryStream body = new MemoryStream())
+				{
+					response.GetResponseStream().CopyTo(body);
+					Status = (int)response.StatusCode;
+					Url = uri.ToString();
+					Headers = response.Headers;
+					Body = body.ToArray();
+					Html = Encoding.UTF8.GetString(Body);
+				}
+				foreach (string cookie in Regex.Split(Headers["Set-Cookie"] ?? "", ",(?=\\s*[^;,=\\s]+=)"))
+				{
+					Match pair = Regex.Match(cookie, "^\\s*([^=;]+)=([^;]*)");
+					if (pair.Success && pair.Groups[2].Value.Length > 0)
+						Cookies[pair.Groups[1].Value] = pair.Groups[2].Value;
+					else if (pair.Success)
+						Cookies.Remove(pair.Groups[1].Value);
+				}
+				if (!FollowRedirects || Status < 300 || Status > 399 || redirects == 10)
+					return Html;
+				uri = new Uri(uri, Headers["Location"]);
+				form = null;
 			}
-			HttpWebResponse response;
-			try { response = (HttpWebResponse)request.GetResponse(); }
-			catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
-			using (response)
-			using (MemoryStream body = new MemoryStream())
-			{
-				response.GetResponseStream().CopyTo(body);
-				Status = (int)response.StatusCode;
-				Url = response.ResponseUri.ToString();
-				Headers = response.Headers;
-				Body = body.ToArray();
-				Html = Encoding.UTF8.GetString(Body);
-			}
-			return Html;
 		}
 
 		/// <summary>
