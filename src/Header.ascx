@@ -1,5 +1,5 @@
 <%@ Control Language="c#" AutoEventWireup="false" Inherits="gbweb.Header" %>
-<div id="header" runat="server">
+<div class="tabbar"><div id="header" runat="server">
 	<img id="logo" runat="server" src="images/logo.gif" alt="" />
 	<ul class="tabs">
 		<li class="guide"><a href="Guide.aspx">Guide</a></li>
@@ -12,4 +12,4 @@
 		<li class="colorcoding"><a href="ColorCoding.aspx">Color Coding</a></li>
 		<li class="logout"><a href="Logout.aspx">Logout</a></li>
 	</ul>
-</div>
+</div></div>
