@@ -38,7 +38,7 @@ namespace GBPVR.Backend.Common
 		static readonly DateTime AnyTime = new DateTime(2001, 1, 1);
 
 		const string ProgrammeColumns = "p.oid, p.name, p.sub_title, p.description, p.start_time, p.end_time, p.channel_oid, p.unique_identifier, p.rating, p.genres";
-		const string RecordingQuery = "select r.oid, r.channel_oid, r.filename, r.status, r.recording_type, r.quality, r.start_time, r.end_time, r.keep, r.days, "
+		const string RecordingQuery = "select r.oid, r.channel_oid, r.filename, r.status, r.recording_type, r.quality, r.start_time, r.end_time, "
 			+ ProgrammeColumns + " from RECORDING_SCHEDULE r left join PROGRAMME p on p.oid = r.programme_oid";
 
 		readonly string installDir;
@@ -125,9 +125,7 @@ namespace GBPVR.Backend.Common
 			recording.quality = Convert.ToInt32(row[5]);
 			recording.startTime = Time(row[6]);
 			recording.endTime = Time(row[7]);
-			recording.keep = Convert.ToInt32(row[8]);
-			recording.days = Convert.ToInt32(row[9]);
-			recording.programme = ReadProgramme(row, 10);
+			recording.programme = ReadProgramme(row, 8);
 			return recording;
 		}
 

@@ -76,7 +76,7 @@ namespace GBPVR.Public
 		public enum Quality { High, Medium, Low, Custom1, Custom2, LiveTV }
 		public enum RecordingStatus { Scheduled, Recording, Recorded, Failed, Aborted, ConflictDeleted, ConflictSimilarDeleted }
 
-		public int oid, channelOid, status, type, quality, keep, days;
+		public int oid, channelOid, status, type, quality;
 		public DateTime startTime, endTime;
 		public string fileName;
 		public Programme programme;
