@@ -114,6 +114,13 @@ namespace GBPVR.Backend.Common
 			return programme;
 		}
 
+		/// <summary>The programmes that meet the condition, by start time.</summary>
+		static ArrayList Programmes(SqliteConnection db, string condition, params object[] values)
+		{
+			return Query(db, "select " + ProgrammeColumns + " from PROGRAMME p where " + condition + " order by p.start_time",
+				delegate(IDataRecord row) { return ReadProgramme(row, 0); }, values);
+		}
+
 		static object ReadRecording(IDataRecord row)
 		{
 			ScheduledRecording recording = new ScheduledRecording();
@@ -148,7 +155,7 @@ namespace GBPVR.Backend.Common
 		{
 			using (SqliteConnection db = Open())
 			{
-				ArrayList found = Query(db, "select " + ProgrammeColumns + " from PROGRAMME p where p.oid = @p0", delegate(IDataRecord row) { return ReadProgramme(row, 0); }, oid);
+				ArrayList found = Programmes(db, "p.oid = @p0", oid);
 				return found.Count > 0 ? (Programme)found[0] : null;
 			}
 		}
@@ -173,8 +180,7 @@ namespace GBPVR.Backend.Common
 				Hashtable byOid = new Hashtable();
 				foreach (Channel channel in channels)
 					byOid[channel.oid] = channel;
-				foreach (Programme programme in Query(db, "select " + ProgrammeColumns + " from PROGRAMME p where p.start_time < @p1 and p.end_time > @p0 order by p.start_time",
-					delegate(IDataRecord row) { return ReadProgramme(row, 0); }, startTime, endTime))
+				foreach (Programme programme in Programmes(db, "p.start_time < @p1 and p.end_time > @p0", startTime, endTime))
 					((Channel)byOid[programme.channelOid]).programmes.Add(programme);
 				return channels;
 			}
@@ -219,8 +225,7 @@ namespace GBPVR.Backend.Common
 				if (startTime == DateTime.MinValue)
 					startTime = endTime = AnyTime;
 				long rule = Insert(db, 0, 0, channelOid, name, RecordingStatus.RECORDINGSTATUS_REOCCURRING, recordingType, quality, startTime, endTime, keepNumRecordings, days);
-				foreach (Programme match in Query(db, "select " + ProgrammeColumns + " from PROGRAMME p where p.channel_oid = @p0 and p.name = @p1 and p.end_time > @p2 order by p.start_time",
-					delegate(IDataRecord row) { return ReadProgramme(row, 0); }, channelOid, name, DateTime.Now))
+				foreach (Programme match in Programmes(db, "p.channel_oid = @p0 and p.name = @p1 and p.end_time > @p2", channelOid, name, DateTime.Now))
 				{
 					bool onDay = (days & (1 << (int)match.startTime.DayOfWeek)) != 0;
 					bool inSlot = startTime == AnyTime || match.startTime.TimeOfDay == startTime.TimeOfDay;
