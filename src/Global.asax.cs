@@ -35,6 +35,10 @@ namespace gbweb
 				Type t = Type.GetType("gbweb." + Settings.schedule + "Schedule");
 				schedule = t.InvokeMember(null, BindingFlags.CreateInstance, null, null, null) as Schedule;
 			}
+			// On Mono the first LosFormatter made with PublicDownload's MAC key modifier puts the modifier in
+			// place of the machine's validation key, and sign-ins and view state signed before then no longer
+			// validate; make it here, before the first request signs anything.
+			PublicDownload.Serialize(0);
 		}
 
 		public static Schedule Schedule

@@ -1,3 +1,4 @@
+using System;
 using IPNumbers;
 using Xunit;
 
@@ -47,6 +48,28 @@ namespace gbweb.Tests
 			finally
 			{
 				site.SaveSettings("txtAutologinList", InternalNetworks);
+			}
+		}
+
+		[Fact]
+		public void SignInOnAFreshStartOutlivesTheFirstPublicDownloadLink()
+		{
+			string registry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+			try
+			{
+				using (Site fresh = new Site())
+				{
+					Browser browser = new Browser(fresh);
+					browser.Get("Manage.aspx");
+					Assert.Contains("public/download.aspx?rid=", browser.Html);
+					browser.FollowRedirects = false;
+					browser.Get("Info.aspx");
+					Assert.Equal(200, browser.Status);
+				}
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
 			}
 		}
 
