@@ -4,13 +4,13 @@
 <!DOCTYPE html>
 <html>
 <head>
-	<title><%= Mode %> Library</title>
+	<title><%= Server.HtmlEncode(Mode) %> Library</title>
 	<link rel="stylesheet" type="text/css" href="<%= gbweb.Global.ThemePath %>/styles.css" />
 </head>
 <body>
 	<gb:Header id="header" runat="server" />
 	<div id="content">
-		<h2><%= Mode %> Library<%= DisplayPath %></h2>
+		<h2><%= Server.HtmlEncode(Mode) %> Library<%= Server.HtmlEncode(DisplayPath) %></h2>
 		<table>
 			<tr>
 				<td valign="top"><asp:Table id="libraryView" runat="server" CssClass="grid" /></td>

@@ -53,7 +53,7 @@ namespace gbweb
 
 			if ( parts.Length == 2 )
 				containerPath = (String)libraryDirs[parts[1]];
-			else if ( parts.Length == 3 )
+			else if ( parts.Length == 3 && libraryDirs[parts[1]] != null )
 			{
 				String basePath = (String)libraryDirs[parts[1]];
 				String combinedPath = Path.Combine(basePath, parts[2].Replace('/', Path.DirectorySeparatorChar));
@@ -166,14 +166,14 @@ namespace gbweb
 				field.VerticalAlign = VerticalAlign.Top;
 				field.CssClass = "folder";
 				if ( file != ".." )
-					containerPath = joinPath + Server.UrlEncode(file);
+					containerPath = joinPath + file;
 				else
 				{
 					containerPath = String.Join("/", url);
 					containerPath = containerPath.Substring(0, containerPath.LastIndexOf("/"));
 				}
 
-				field.Text = @"<a href=""?path=" + containerPath + @""" >[" + file + @"]</a>";
+				field.Text = @"<a href=""?path=" + Server.UrlEncode(containerPath).Replace("%2f", "/") + @""" >[" + Server.HtmlEncode(file) + @"]</a>";
 				newRow.Cells.Add(field);
 
 				libraryView.Rows.Add(newRow);
@@ -196,15 +196,15 @@ namespace gbweb
 					field = new TableCell();
 					field.VerticalAlign = VerticalAlign.Top;
 					field.CssClass = "file";
-					field.Text = @"<a href=""" + Download.GetDownloadUrl(
+					field.Text = @"<a href=""" + Server.HtmlEncode(Download.GetDownloadUrl(
 				true,
 				true,
 				Download.InternalFiles.LibraryFile,
-				joinPath + file) + @""">[dl]</a> <a href=""" + Download.GetDownloadUrl(
+				joinPath + file)) + @""">[dl]</a> <a href=""" + Server.HtmlEncode(Download.GetDownloadUrl(
 				false,
 				false,
 				Download.InternalFiles.LibraryFile,
-				joinPath + file) + @""">" + file + @"</a> ";
+				joinPath + file)) + @""">" + Server.HtmlEncode(file) + @"</a> ";
 					newRow.Cells.Add(field);
 
 					libraryView.Rows.Add(newRow);

@@ -175,6 +175,12 @@ namespace gbweb.Tests
 			Assert.Contains("href=\"download.ashx/-4,0?music/Albums/Quiet Hours/\"", browser.Html);
 			Assert.Matches("id=\"downloadAlbum\" [^>]*href=\"public/download.aspx\\?rid=", browser.Html);
 
+			Directory.CreateDirectory(Path.Combine(site.InstallDir, "Video", "Clips", "Cats & Dogs", "Live"));
+			browser.Get("Library.aspx?path=video/Clips/Cats%20%26%20Dogs");
+			Assert.Contains("<h2>Video Library - Clips/Cats &amp; Dogs</h2>", browser.Html);
+			browser.Get(new Uri(new Uri(browser.Url), Browser.Attribute(Regex.Match(browser.Html, "<a[^>]*>\\[Live\\]").Value, "href")).ToString());
+			Assert.Contains("Video Library - Clips/Cats & Dogs/Live [..]", browser.Text);
+
 			browser.Get("Library.aspx?path=music/Albums/../../..");
 			Assert.DoesNotContain("class=\"file\"", browser.Html);
 			Assert.Single(Regex.Matches(browser.Html, "class=\"folder\"").Cast<Match>());
