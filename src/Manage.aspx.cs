@@ -96,9 +96,14 @@ namespace gbweb
 			// load the known recordings
 			IDictionary knownRecordings = schedule.LoadKnownRecordings();
 
+			// the cancel links carry this session's key, so that another site can't have the browser follow one
+			String cancelKey = (String)Session["cancelKey"];
+			if (cancelKey == null)
+				Session["cancelKey"] = cancelKey = Guid.NewGuid().ToString("N");
+
 			// if there is a cancel param (the delete button was pressed)
 			String cancelOID = Request.Params["cancel"];
-			if (cancelOID != null && cancelOID.Length > 0) {
+			if (cancelOID != null && cancelOID.Length > 0 && Request.Params["key"] == cancelKey) {
 				// find the recording
 				ScheduledRecording recording = schedule.GetScheduledRecordingByOID(Convert.ToInt32(cancelOID));
 				// cancel it
@@ -201,7 +206,7 @@ namespace gbweb
 							"Pending<br/><img src=\"public/t.gif\" width=\"1\" height=\"4\"/><br/>Quality: <i>" +
 							quality +
 							"</i><br><a href=\"Manage.aspx?cancel=" +
-							recording.getOID() +
+							recording.getOID() + "&amp;key=" + cancelKey +
 							"\" class=\"btn-normal-small-red\"><span>Cancel Recording</span></a>";
 						break;
 					case RecordingStatus.RECORDINGSTATUS_INPROGRESS:
@@ -226,7 +231,7 @@ namespace gbweb
 							"Failed<br/><img src=\"public/t.gif\" width=\"1\" height=\"4\"/><br/>Quality: <i>" +
 							quality +
 							"</i><br><a href=\"Manage.aspx?cancel=" +
-							recording.getOID() +
+							recording.getOID() + "&amp;key=" + cancelKey +
 							"\" class=\"btn-normal-small\"><span>Delete</span></a>";
 						break;
 					case RecordingStatus.RECORDINGSTATUS_CONFLICT:
@@ -235,7 +240,7 @@ namespace gbweb
 							"Conflict<br/><img src=\"public/t.gif\" width=\"1\" height=\"4\"/><br/>Quality: <i>" +
 							quality +
 							"</i><br><a href=\"Manage.aspx?cancel=" +
-							recording.getOID() +
+							recording.getOID() + "&amp;key=" + cancelKey +
 							"\" class=\"btn-normal-small\"><span>Delete</span></a>";
 						break;
 					case RecordingStatus.RECORDINGSTATUS_REOCCURRING:
@@ -244,7 +249,7 @@ namespace gbweb
 							"Reoccurring<br/><img src=\"public/t.gif\" width=\"1\" height=\"4\"/><br/>Quality: <i>" +
 							quality +
 							"</i><br><a href=\"Manage.aspx?cancel=" +
-							recording.getOID() +
+							recording.getOID() + "&amp;key=" + cancelKey +
 							"\" class=\"btn-normal-small-red\"><span>Cancel Recording</span></a>";
 						break;
 					case RecordingStatus.RECORDINGSTATUS_DELETED:

@@ -49,10 +49,13 @@ namespace gbweb.Tests
 			Assert.Matches("<a href=\"public/download.aspx\\?rid=[^\"]*&mode=1\" class=\"btn-normal-small\"><span>Download</span></a>", browser.Html);
 
 			long pending = Recording("status = 0");
-			Assert.Contains("Manage.aspx?cancel=" + pending + "\" class", browser.Html);
+			// as a link on another site would have it: without the page's key
 			browser.Get("Manage.aspx?cancel=" + pending);
+			Assert.Equal(0L, site.Sql("select status from RECORDING_SCHEDULE where oid = " + pending)[0]);
+			string cancel = Regex.Match(browser.Html, "Manage.aspx\\?cancel=" + pending + "&amp;key=\\w+(?=\" class)").Value;
+			browser.Get(System.Web.HttpUtility.HtmlDecode(cancel));
 			Assert.Equal(6L, site.Sql("select status from RECORDING_SCHEDULE where oid = " + pending)[0]);
-			Assert.DoesNotContain("Manage.aspx?cancel=" + pending + "\" class", browser.Html);
+			Assert.DoesNotContain("href=\"Manage.aspx?cancel=" + pending + "&", browser.Html);
 		}
 
 		[Fact]
