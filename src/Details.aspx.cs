@@ -46,7 +46,8 @@ namespace gbweb
 				GBPVR.Public.Programme prog = null;
 
 				// A "rid" value selects recording mode: the options panel is hidden and the
-				// button's command becomes "cancel". Without it, the page is in programme mode and
+				// button's command becomes "cancel", save for a recording deleted as a similar
+				// conflict, which can be recorded again. Without it, the page is in programme mode and
 				// the command is "record".
 				if (Request.Params["rid"] != null)
 				{
@@ -125,6 +126,8 @@ namespace gbweb
 							case (int)GBPVR.Public.ScheduledRecording.RecordingStatus.ConflictSimilarDeleted:
 								lnkRecordCancel.CssClass = "btn-normal-large";
 								spanRecordCancel.InnerText = "Record This Episode";
+								lnkRecordCancel.CommandName = "record";
+								recordingOptionsPanel.Visible = true;
 								break;
 							default:
 								lnkRecordCancel.CssClass = "btn-normal-large";

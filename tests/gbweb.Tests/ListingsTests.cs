@@ -100,6 +100,12 @@ namespace gbweb.Tests
 			Assert.Contains("reloadAndClose();", browser.Html);
 			Assert.Equal(6L, site.Sql("select status from RECORDING_SCHEDULE where oid = " + rid)[0]);
 			Assert.False(System.IO.File.Exists(file));
+
+			browser.Get(browser.Url);
+			Assert.Contains("Record This Episode", browser.Text);
+			browser.PostBack("lnkRecordCancel", "quality", "Low");
+			Assert.Contains("reloadAndClose();", browser.Html);
+			Assert.Equal(new object[] { 6L, 0L }, site.Sql("select status from RECORDING_SCHEDULE where programme_oid = (select programme_oid from RECORDING_SCHEDULE where oid = " + rid + ") order by oid"));
 		}
 
 		long Rule(string title)
