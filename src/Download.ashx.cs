@@ -220,61 +220,65 @@ namespace gbweb
                     Response.AppendHeader("Content-Type", formattype);
 
                 Response.Buffer = false;
-                Stream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-
-                long from = 0;
-                long to = fs.Length-1;
-
-                //rudimentary support for multipart/byterange
-                string overallrange = Request.Headers["Range"];
-                if (overallrange != null)
+                using (Stream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    Response.StatusCode = 206;
-                    string[] botop = overallrange.Split('=', '-');
-                    if (botop.Length > 1 && botop[1].Length > 0)
-                        from = Convert.ToInt64(botop[1]);
-                    if (botop.Length > 2 && botop[2].Length > 0)
-                        to = Convert.ToInt64(botop[2]);
-                    Response.AppendHeader("Content-Range", "bytes " + from + "-" + to + "/" + fs.Length);
-                }
+                    long from = 0;
+                    long to = fs.Length-1;
 
-                long length = to - from + 1;
-
-                if (forcedownload)
-                    Response.AppendHeader("Content-Disposition", "attachment; filename=\"" + Path.GetFileName(file) + "\"");
-                else
-                    Response.AppendHeader("Content-Disposition", "inline; filename=\"" + Path.GetFileName(file) + "\"");
-
-                if (rangeability)
-                {
-                    Response.AppendHeader("Accept-Ranges", "bytes");
-                    try
+                    //rudimentary support for multipart/byterange
+                    string overallrange = Request.Headers["Range"];
+                    if (overallrange != null)
                     {
-                        Response.AppendHeader("Content-Length", length + "");
+                        Response.StatusCode = 206;
+                        string[] botop = overallrange.Split('=', '-');
+                        if (botop.Length > 1 && botop[1].Length > 0)
+                            from = Convert.ToInt64(botop[1]);
+                        if (botop.Length > 2 && botop[2].Length > 0)
+                            if (botop[1].Length > 0)
+                                to = Math.Min(Convert.ToInt64(botop[2]), fs.Length - 1);
+                            else
+                                from = Math.Max(0, fs.Length - Convert.ToInt64(botop[2]));
+                        Response.AppendHeader("Content-Range", "bytes " + from + "-" + to + "/" + fs.Length);
                     }
-                    catch (System.OverflowException)
+
+                    long length = to - from + 1;
+
+                    if (forcedownload)
+                        Response.AppendHeader("Content-Disposition", "attachment; filename=\"" + Path.GetFileName(file) + "\"");
+                    else
+                        Response.AppendHeader("Content-Disposition", "inline; filename=\"" + Path.GetFileName(file) + "\"");
+
+                    if (rangeability)
                     {
-                        Response.AppendHeader("Content-Length", int.MaxValue + "");
+                        Response.AppendHeader("Accept-Ranges", "bytes");
+                        try
+                        {
+                            Response.AppendHeader("Content-Length", length + "");
+                        }
+                        catch (System.OverflowException)
+                        {
+                            Response.AppendHeader("Content-Length", int.MaxValue + "");
+                        }
                     }
+
+                    //makes MediaMonkey play the file, which it wouldn't otherwise, since our URLs have no extension.
+                    Response.AppendHeader("icy-name", Path.GetFileName(file));
+
+                    Response.Cache.SetLastModified(File.GetLastWriteTime(file));
+                    Response.Cache.SetExpires(DateTime.Now.AddDays(1));
+
+                    fs.Position = from;
+
+                    WriteLargeFileSlowly(Response, fs, Response.OutputStream, rid.ToString(), length);
+                    Response.End();
                 }
-
-                //makes MediaMonkey play the file, which it wouldn't otherwise, since our URLs have no extension.
-                Response.AppendHeader("icy-name", Path.GetFileName(file));
-
-                Response.Cache.SetLastModified(File.GetLastWriteTime(file));
-                Response.Cache.SetExpires(DateTime.Now.AddDays(1));
-
-                fs.Position = from;
-
-                WriteLargeFileSlowly(Response, fs, Response.OutputStream, rid.ToString());
-                Response.End();
             }
         }
 
-        private static void WriteLargeFileSlowly(HttpResponse Response, Stream infile, Stream outfile, string logID)
+        private static void WriteLargeFileSlowly(HttpResponse Response, Stream infile, Stream outfile, string logID, long count)
         {
             byte[] buffer = new byte[buffersize];
-            int bytesCopied = infile.Read(buffer, 0, buffersize);
+            int bytesCopied = infile.Read(buffer, 0, (int)Math.Min(buffersize, count));
             while (bytesCopied > 0)
             {
                 try
@@ -286,8 +290,9 @@ namespace gbweb
                     Logger.Error("[" + logID + "]: outfile.Write Exception: " + ex.ToString());
                     break;
                 }
+                count -= bytesCopied;
                 Thread.Sleep(bufferdelay);
-                bytesCopied = infile.Read(buffer, 0, buffersize);
+                bytesCopied = infile.Read(buffer, 0, (int)Math.Min(buffersize, count));
                 if (!Response.IsClientConnected)
                 {
                     Logger.Error("[" + logID + "]: Client Not Connected");
@@ -337,7 +342,7 @@ namespace gbweb
                         ZipEntry entry = new ZipEntry(Path.Combine(Path.GetFileName(Path.GetDirectoryName(file)), Path.GetFileName(file)));
                         s.PutNextEntry(entry);
 
-                        WriteLargeFileSlowly(Response, fileStream, s, file);
+                        WriteLargeFileSlowly(Response, fileStream, s, file, fileStream.Length);
 
                         fileStream.Close();
                     }
