@@ -116,10 +116,11 @@ namespace gbweb
 					imgUsedGBPVR.Visible = false;
 					imgUsedSystem.Visible = false;
 					Logger.Warning(ex.ToString());
+					mo.Dispose();
 					return;
 				}
 
-				rootpath = mo["Path"].ToString();
+				rootpath = Directory.GetDirectoryRoot(mo["Path"].ToString());
 				mo.Dispose();
 			}
 			else
@@ -143,11 +144,13 @@ namespace gbweb
 				imgUsedGBPVR.Visible = false;
 				imgUsedSystem.Visible = false;
 				Logger.Warning(ex.ToString());
+				disk.Dispose();
 				return;
 			}
 
 			Double diskSize = Convert.ToInt64(disk["Size"]);
 			Double diskAvailable = Convert.ToInt64(disk["FreeSpace"]);
+			disk.Dispose();
 			Double diskUsedGBPVR = GetDirectorySize(mypathname);
 			Double diskUsedSystem = diskSize - diskAvailable - diskUsedGBPVR;
 			Double diskFreePercent = (diskAvailable / diskSize) * 100;
@@ -274,7 +277,8 @@ namespace gbweb
 
 			DateTime lastProgrammeTime = DateTime.MinValue;
 			while ( myDbReader.Read() )
-				lastProgrammeTime = myDbReader.GetDateTime(0);
+				if ( !myDbReader.IsDBNull(0) )
+					lastProgrammeTime = myDbReader.GetDateTime(0);
 			
 			myDbReader.Close();
 

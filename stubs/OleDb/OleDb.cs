@@ -73,6 +73,7 @@ namespace System.Data.OleDb
 		public bool HasRows { get { return reader.HasRows; } }
 		public bool Read() { return reader.Read(); }
 		public void Close() { reader.Close(); }
+		public bool IsDBNull(int i) { return reader.IsDBNull(i); }
 		public string GetString(int i) { return Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture); }
 		public byte GetByte(int i) { return Convert.ToByte(reader.GetValue(i)); }
 		public int GetInt32(int i) { return Convert.ToInt32(reader.GetValue(i)); }
