@@ -60,16 +60,18 @@ namespace gbweb {
 					(Request.Params["textMinLength"] != null && Request.Params["textMinLength"].Length > 0) || 
 					(Request.Params["textMaxLength"] != null && Request.Params["textMaxLength"].Length > 0)) {
 					// These extremes mean a length field left blank places no bound on duration.
+					// A bound that is not a whole number is ignored as well.
 					int minLength = int.MinValue;
 					int maxLength = int.MaxValue;
+					int length;
 
 					if (Request.Params["textMinLength"] != null && 
-						Request.Params["textMinLength"].Length > 0) {
-						minLength = int.Parse(Request.Params["textMinLength"]);
+						int.TryParse(Request.Params["textMinLength"], out length)) {
+						minLength = length;
 					}
 					if (Request.Params["textMaxLength"] != null && 
-						Request.Params["textMaxLength"].Length > 0) {
-						maxLength = int.Parse(Request.Params["textMaxLength"]);
+						int.TryParse(Request.Params["textMaxLength"], out length)) {
+						maxLength = length;
 					}
           string[] channels = new string[0];
 
@@ -365,13 +367,13 @@ namespace gbweb {
           // detailParts[0] is the OID and detailParts[1] is the readable description built in
           // hlRecord_Click.
           if (!knownRecordings.Contains(Convert.ToInt32(detailParts[0]))) {
-            failedList.Items.Add(detailParts[1]);
+            failedList.Items.Add(new ListItem(detailParts[1], details));
           }
         }
 
 				if (failedList.Items.Count > 0) {
-					// Recordings is refilled with only the failed descriptions, so the dropdown
-					// shows failures alone.
+					// Recordings is refilled with only the failed entries, so the dropdown shows
+					// failures alone, by their descriptions.
 					this.Recordings.Items.Clear();
 
 					ListItem[] itemList = new ListItem[failedList.Items.Count];

@@ -222,7 +222,11 @@ namespace gbweb.Tests
 			List<string> boxes = Regex.Matches(browser.Html, "name=\"(item\\d+)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
 			browser.PostBack("hlRecord", boxes[0], "x", "radioTime", "thisTime", "radioDay", "days");
 			Assert.Contains("Recordings That Failed to Schedule:", browser.Text);
-			Assert.Matches("<select name=\"Recordings\" id=\"Recordings\">\\s*<option value=\"Metro One Garden Hour [^\"]*\">", browser.Html);
+			Assert.Matches("<select name=\"Recordings\" id=\"Recordings\">\\s*<option value=\"\\d+@Metro One Garden Hour [^\"]*\">Metro One Garden Hour ", browser.Html);
+
+			browser.PostBack("hlRecord");
+			Assert.Equal(200, browser.Status);
+			Assert.Contains("Recordings That Failed to Schedule: Metro One Garden Hour", browser.Text);
 		}
 	}
 }
