@@ -102,10 +102,14 @@ namespace gbweb {
 		    myCommand.Parameters.AddWithValue("@program_id", UniqueProgrammeIdentifier ?? string.Empty);
 
 		    OleDbDataReader reader = myCommand.ExecuteReader();
-		    if( reader.Read() )
-			    result = new string[] { Convert.ToString(reader.GetInt32(0)), reader.GetString(1), reader.GetString(2) };
-
-		    reader.Close();
+		    try {
+			    // an empty column reads as the value that means none: "0" for the year, "none" for the others
+			    if( reader.Read() )
+				    result = new string[] { reader.IsDBNull(0) ? "0" : Convert.ToString(reader.GetInt32(0)),
+					    reader.IsDBNull(1) ? "none" : reader.GetString(1), reader.IsDBNull(2) ? "none" : reader.GetString(2) };
+		    } finally {
+			    reader.Close();
+		    }
 		    return result;
 	    }
 

@@ -70,6 +70,12 @@ namespace gbweb.Tests
 			Assert.Contains("Unique ID: MV000301.0000", browser.Text);
 			Assert.Contains("<option selected=\"selected\" value=\"Medium\">", browser.Html);
 
+			// a movie with no release year or star rating in the zap database
+			site.Sql("update ProgramData set year_released = null, star_rating = null where program_id like 'MV000302%'", "zapdb.mdb");
+			browser.Get("Details.aspx?id=" + Programme("name = 'Night Train'"));
+			site.Sql("update ProgramData set year_released = 2004, star_rating = '**' where program_id like 'MV000302%'", "zapdb.mdb");
+			Assert.Contains("A thriller on the last train home. Rated: R Genres: Movie, Thriller Unique ID: MV000302", browser.Text);
+
 			browser.Get("Details.aspx?id=" + Programme("name = 'Garden Hour' and oid % 2 = 1"));
 			Assert.Contains("Winter Beds", browser.Text);
 			Assert.Matches("Rated: TV-G Genre: Home Original Air Date: 2019-03-\\d\\d \\(Repeat\\)", browser.Text);

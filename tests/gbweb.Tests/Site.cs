@@ -71,11 +71,11 @@ namespace gbweb.Tests
 			}
 		}
 
-		/// <summary>Runs SQL on the backend's gbpvr.mdb; the first column of each row.</summary>
-		public List<object> Sql(string sql)
+		/// <summary>Runs SQL on the backend's gbpvr.mdb, or another database of the install dir; the first column of each row.</summary>
+		public List<object> Sql(string sql, string database = "gbpvr.mdb")
 		{
 			List<object> rows = new List<object>();
-			using (SqliteConnection db = new SqliteConnection("Data Source=" + Path.Combine(InstallDir, "gbpvr.mdb")))
+			using (SqliteConnection db = new SqliteConnection("Data Source=" + Path.Combine(InstallDir, database)))
 			{
 				db.Open();
 				using (SqliteCommand command = new SqliteCommand(sql, db))
