@@ -116,10 +116,17 @@ namespace gbweb
 		private void hlSubmit_Click(object sender, System.EventArgs e)
 		{
 
-			guideParams.minuteSpan = Convert.ToInt32(txtMinuteSpan.Value);
-			guideParams.minuteInterval = Convert.ToInt32(txtMinuteInterval.Value);
-			guideParams.minuteSlice = Convert.ToInt32(txtMinuteSlice.Value);
-			guideParams.timelineRepeat = Convert.ToInt32(txtTimelineRepeat.Value);
+			// the settings change only when all the guide's numbers read as whole numbers
+			int minuteSpan, minuteInterval, minuteSlice, timelineRepeat;
+			if (!int.TryParse(txtMinuteSpan.Value, out minuteSpan) || !int.TryParse(txtMinuteInterval.Value, out minuteInterval)
+				|| !int.TryParse(txtMinuteSlice.Value, out minuteSlice) || !int.TryParse(txtTimelineRepeat.Value, out timelineRepeat)) {
+				lblAutologinWarning.Text = "WARNING: The guide's minutes and channels must be whole numbers; nothing was saved.";
+				return;
+			}
+			guideParams.minuteSpan = minuteSpan;
+			guideParams.minuteInterval = minuteInterval;
+			guideParams.minuteSlice = minuteSlice;
+			guideParams.timelineRepeat = timelineRepeat;
 		    guideParams.theme = dropdownThemes.SelectedValue;
 			guideParams.recordingQuality = dropdownRecordingQuality.SelectedValue;
 			guideParams.showDescription = showDescription.Checked;
