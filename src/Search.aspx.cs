@@ -23,6 +23,9 @@ namespace gbweb
 
 		private void Page_Load(object sender, System.EventArgs e)
 		{
+			// the lists come back from view state on a post-back
+			if (IsPostBack)
+				return;
 			Schedule schedule = Global.Schedule;
 
 			System.Collections.IList channels = schedule.GetListingsForTimePeriod(DateTime.Now, DateTime.Now);
