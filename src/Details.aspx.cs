@@ -214,7 +214,8 @@ namespace gbweb
 				showTimes.Text = prog.getStartTime().ToShortTimeString() + " - " + prog.getEndTime().ToShortTimeString();
 				GBPVR.Public.Channel chan = sh.GetChannelByOID(prog.getChannelOID());
 				string chanName = chan.getName();
-				if (chanName.StartsWith(chan.getChannelNumber().ToString()))
+				if (chanName.StartsWith(chan.getChannelNumber().ToString()) && chanName.Length > chan.getChannelNumber().ToString().Length
+					&& !Char.IsDigit(chanName, chan.getChannelNumber().ToString().Length))
 					chanName = chanName.Substring(chan.getChannelNumber().ToString().Length);
 				showChannel.Text = "<span class=\"channelnumber\"><b>" + chan.getChannelNumber() + "</b></span> (<span class=\"channelname\"><nobr>" + Server.HtmlEncode(chanName) + "</nobr></span>)";
 				// The quality list is preselected from the stored recordingQuality setting.

@@ -150,7 +150,7 @@ namespace gbweb
 
 				// time display
 
-				colChannel.Controls.Add(new LiteralControl("<div style='padding-top: 4px'>" + colChannel.Text + "<div/>"));
+				colChannel.Controls.Add(new LiteralControl("<div style='padding-top: 4px'>" + colChannel.Text + "</div>"));
 			}
 		}
 		
@@ -209,7 +209,8 @@ namespace gbweb
 				TableCell channelCell = new TableCell();
 
 				string channelName = channel.getName();
-				if (channelName.StartsWith(channel.getChannelNumber().ToString()))
+				if (channelName.StartsWith(channel.getChannelNumber().ToString()) && channelName.Length > channel.getChannelNumber().ToString().Length
+					&& !Char.IsDigit(channelName, channel.getChannelNumber().ToString().Length))
 					channelName = channelName.Substring(channel.getChannelNumber().ToString().Length + 1);
 
 				channelCell.Width = Unit.Percentage(1);

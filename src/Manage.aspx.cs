@@ -297,7 +297,8 @@ namespace gbweb
 
 				if (channelInfo != null) {
 					String channelName = channelInfo.getName();
-					if (channelName.StartsWith(channelInfo.getChannelNumber().ToString()))
+					if (channelName.StartsWith(channelInfo.getChannelNumber().ToString()) && channelName.Length > channelInfo.getChannelNumber().ToString().Length
+						&& !Char.IsDigit(channelName, channelInfo.getChannelNumber().ToString().Length))
 						channelName = channelName.Substring(channelInfo.getChannelNumber().ToString().Length);
 					channel.Text = "<span class=\"channelnumber\"><b>" + channelInfo.getChannelNumber() + "</b></span><br><span class=\"channelname\"><nobr>" + channelName + "</nobr></span>";
 				}
