@@ -49,13 +49,13 @@ namespace gbweb
 			IList myScheduledRecordings = mySchedule.LoadRecordingSchedule();
 
 			lblScheduleStatus.Text 
-				= GetScheduleStatus(myScheduledRecordings, "Pending", 0) + ", "
-				+ GetScheduleStatus(myScheduledRecordings, "In Progress", 1) + ", "
-				+ GetScheduleStatus(myScheduledRecordings, "Available", 2) + ", "
-				+ GetScheduleStatus(myScheduledRecordings, "Failed", 3) + ", "
-				+ GetScheduleStatus(myScheduledRecordings, "Conflict", 5) + ", "
-				+ GetScheduleStatus(myScheduledRecordings, "Reoccurring", 4) + ", "
-				+ GetScheduleStatus(myScheduledRecordings, "Deleted", 6);
+				= GetScheduleStatus(myScheduledRecordings, "Pending", RecordingStatus.RECORDINGSTATUS_PENDING) + ", "
+				+ GetScheduleStatus(myScheduledRecordings, "In Progress", RecordingStatus.RECORDINGSTATUS_INPROGRESS) + ", "
+				+ GetScheduleStatus(myScheduledRecordings, "Available", RecordingStatus.RECORDINGSTATUS_AVAILABLE) + ", "
+				+ GetScheduleStatus(myScheduledRecordings, "Failed", RecordingStatus.RECORDINGSTATUS_FAILED) + ", "
+				+ GetScheduleStatus(myScheduledRecordings, "Conflict", RecordingStatus.RECORDINGSTATUS_CONFLICT) + ", "
+				+ GetScheduleStatus(myScheduledRecordings, "Reoccurring", RecordingStatus.RECORDINGSTATUS_REOCCURRING) + ", "
+				+ GetScheduleStatus(myScheduledRecordings, "Deleted", RecordingStatus.RECORDINGSTATUS_DELETED);
 			try
 			{
 				GetRecordingStatuses();
@@ -157,17 +157,17 @@ namespace gbweb
 			Double diskUsedPercentGBPVR = (diskUsedGBPVR / diskSize) * 100;
 			Double diskUsedPercentSystem = (diskUsedSystem / diskSize) * 100;
 
+			string sizeTotalUnit = "B";
 			string sizeFreeUnit = "B";
-			string sizeFreeUnit1024 = "B";
 			string sizeUsedUnitGBPVR = "B";
 			string sizeUsedUnitSystem = "B";
 
-			ReduceSIUnit(ref diskSize, ref sizeFreeUnit);
-			ReduceSIUnit(ref diskAvailable, ref sizeFreeUnit1024);
+			ReduceSIUnit(ref diskSize, ref sizeTotalUnit);
+			ReduceSIUnit(ref diskAvailable, ref sizeFreeUnit);
 			ReduceSIUnit(ref diskUsedGBPVR, ref sizeUsedUnitGBPVR);
 			ReduceSIUnit(ref diskUsedSystem, ref sizeUsedUnitSystem);
 
-			lblStatus.Text = Directory.GetDirectoryRoot(mypathname) + " " + diskSize.ToString("0.0") + " " + sizeFreeUnit + " Total, " + diskAvailable.ToString("0.0") + " " + sizeFreeUnit1024 + " Free, " + diskFreePercent.ToString("#0.00") + "% Free";
+			lblStatus.Text = Directory.GetDirectoryRoot(mypathname) + " " + diskSize.ToString("0.0") + " " + sizeTotalUnit + " Total, " + diskAvailable.ToString("0.0") + " " + sizeFreeUnit + " Free, " + diskFreePercent.ToString("#0.00") + "% Free";
 
 			double width = 300;
 			
@@ -183,20 +183,20 @@ namespace gbweb
 
 			imgUsedSystem.Attributes["title"] = diskUsedSystem.ToString("0.0") + " " + sizeUsedUnitSystem + " Used (System), " + diskUsedPercentSystem.ToString("#0.00") + "%";
 			imgUsedGBPVR.Attributes["title"] = diskUsedGBPVR.ToString("0.0") + " " + sizeUsedUnitGBPVR + " Used (GB-PVR), " + diskUsedPercentGBPVR.ToString("#0.00") + "%";
-			imgFree.Attributes["title"] = diskAvailable.ToString("0.0") + " " + sizeFreeUnit1024 + " Free, " + diskFreePercent.ToString("#0.00") + "%";
+			imgFree.Attributes["title"] = diskAvailable.ToString("0.0") + " " + sizeFreeUnit + " Free, " + diskFreePercent.ToString("#0.00") + "%";
 		}
 
 		private void ReduceSIUnit(ref double value, ref string unit)
 		{
 			int index = 0;
-			string[] dirt = {"", "K", "M", "G", "T", "P"};
+			string[] prefixes = {"", "K", "M", "G", "T", "P"};
  
 			while ( value > 1024 )
 			{
 				index++;
 				value = value / 1024;
 			}
-			unit = dirt[index] + unit;
+			unit = prefixes[index] + unit;
 		}
 		
 		private long GetDirectorySize(string pathName)
