@@ -8,7 +8,7 @@ using GBPVR.Backend.Common;
 namespace gbweb
 {
     /// <summary>
-    /// Schedule abstruct class
+    /// Schedule abstract class
     /// </summary>
     public abstract class Schedule
     {
@@ -27,7 +27,7 @@ namespace gbweb
             // schedule throws here.
             foreach (ScheduledRecording SR in RSchedule)
             {
-                if (SR.getRecordingStatus() == 6)
+                if (SR.getRecordingStatus() == RecordingStatus.RECORDINGSTATUS_DELETED)
                 { continue; }
                 else
                 {
@@ -103,18 +103,14 @@ namespace gbweb
         }
         public override IList LoadRecordingSchedule() { return scheduleHelper.LoadRecordingSchedule(); }
         public override Programme GetProgrammeByOID(int oid) { return scheduleHelper.GetProgrammeByOID(oid); }
-        public override Channel GetChannelByOID(int oid) { return ScheduleHelper.getInstance().GetChannelByOID(oid); }
+        public override Channel GetChannelByOID(int oid) { return scheduleHelper.GetChannelByOID(oid); }
         public override void CancelScheduledRecording(ScheduledRecording scheduledRecording)
         {
             scheduleHelper.CancelScheduledRecording(scheduledRecording);
         }
         public override IList GetListingsForTimePeriod(DateTime startTime, DateTime endTime)
         {
-            IList EPGListings = null;
-
-            EPGListings = scheduleHelper.GetListingsForTimePeriod(startTime,endTime);
-            
-            return EPGListings;
+            return scheduleHelper.GetListingsForTimePeriod(startTime,endTime);
         }
         /// <summary>
         /// Loads the whole schedule and scans it on every call. Returns the first recording with
@@ -140,9 +136,9 @@ namespace gbweb
         {
             try
             {
-                ScheduledRecording Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), programme.getStartTime(),
+                scheduleHelper.SheduleRecording(programme.getChannelOID(), programme.getStartTime(),
                                                                         programme.getEndTime(), programme, 0, 0, null);
-                }
+            }
             catch
             { return false; }
 
@@ -152,9 +148,9 @@ namespace gbweb
         {
             try
             {
-                ScheduledRecording Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), programme.getStartTime(),
+                scheduleHelper.SheduleRecording(programme.getChannelOID(), programme.getStartTime(),
                                                                         programme.getEndTime(), programme, 0, 0, null, (int)quality);
-                }
+            }
             catch
             { return false; }
 
@@ -168,11 +164,10 @@ namespace gbweb
         {
             try
             {
-                ScheduledRecording Rec = new ScheduledRecording();
                 DateTime startTime = DateTime.MinValue;
                 DateTime endTime = DateTime.MinValue;
 
-                Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
+                scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
                                                         endTime, null, ScheduledRecording.REPEATING, Keep_All_Recordings, programme.getTitle());
             }
             catch
@@ -184,11 +179,10 @@ namespace gbweb
         {
             try
             {
-                ScheduledRecording Rec = new ScheduledRecording();
                 DateTime startTime = DateTime.MinValue;
                 DateTime endTime = DateTime.MinValue;
 
-                Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
+                scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
                                                         endTime, null, ScheduledRecording.REPEATING, Keep_All_Recordings, programme.getTitle(), (int)quality);
             }
             catch
@@ -200,21 +194,20 @@ namespace gbweb
         {
             try
             {
-                ScheduledRecording Rec = new ScheduledRecording();
                 DateTime startTime = DateTime.MinValue;
                 DateTime endTime = DateTime.MinValue;
                 switch(dayType)
                 {
                     case DayType.SheduleAnyDay:
                         // 127 sets all seven Day bits, so every weekday is allowed.
-                        Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
+                        scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
                                                         endTime, null, ScheduledRecording.REPEATING, Keep_All_Recordings, programme.getTitle(), (int)quality, keepnumRecordings, 127);
                     break;
                     case DayType.SheduleThisDay:
                         // DayOfWeek runs from Sunday 0 to Saturday 6, so 2 raised to it gives the
                         // matching Day bit: a Friday start (5) gives 32.
                         int ThisDayOfWeek = (int)Math.Pow(2, (int)programme.getStartTime().DayOfWeek);
-                        Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
+                        scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
                                                         endTime, null, ScheduledRecording.REPEATING, Keep_All_Recordings, programme.getTitle(), (int)quality, keepnumRecordings, ThisDayOfWeek);
                     break;
                     default:
@@ -230,7 +223,6 @@ namespace gbweb
         {
             try
             {
-                ScheduledRecording Rec = new ScheduledRecording();
                 DateTime startTime = DateTime.MinValue;
                 DateTime endTime = DateTime.MinValue;
                 switch (dayType)
@@ -244,7 +236,7 @@ namespace gbweb
                         {
                             DayOfWeeks = DayOfWeeks | (Day)days[idx];
                         }
-                        Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
+                        scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
                                                         endTime, null, ScheduledRecording.REPEATING, Keep_All_Recordings, programme.getTitle(), (int)quality, keepnumRecordings, (int)DayOfWeeks);
                         break;
                     default:
@@ -264,11 +256,10 @@ namespace gbweb
         {
             try
             {
-                ScheduledRecording Rec = new ScheduledRecording();
                 DateTime startTime = programme.getStartTime();
                 DateTime endTime = programme.getEndTime();
 
-                Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
+                scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
                                                         endTime, null, ScheduledRecording.REPEATING, Keep_All_Recordings, programme.getTitle());
             }
             catch
@@ -280,11 +271,10 @@ namespace gbweb
         {
             try
             {
-                ScheduledRecording Rec = new ScheduledRecording();
                 DateTime startTime = programme.getStartTime();
                 DateTime endTime = programme.getEndTime();
 
-                Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
+                scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
                                                         endTime, null, ScheduledRecording.REPEATING, Keep_All_Recordings, programme.getTitle(), (int)quality);
             }
             catch
@@ -296,20 +286,19 @@ namespace gbweb
         {
             try
             {
-                ScheduledRecording Rec = new ScheduledRecording();
                 DateTime startTime = programme.getStartTime();
                 DateTime endTime = programme.getEndTime();
                 
                 switch(dayType)
                 {
                     case DayType.SheduleAnyDay:
-                        Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
+                        scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
                                                         endTime, null, ScheduledRecording.REPEATING, Keep_All_Recordings, programme.getTitle(), (int)quality, keepnumRecordings, 127);
                     break;
                     case DayType.SheduleThisDay:
                         // Same weekday bit as in ScheduleAnyTime: a Sunday start gives 1.
                         int ThisDayOfWeek = (int)Math.Pow(2, (int)programme.getStartTime().DayOfWeek);
-                        Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
+                        scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
                                                         endTime, null, ScheduledRecording.REPEATING, Keep_All_Recordings, programme.getTitle(), (int)quality, keepnumRecordings, ThisDayOfWeek);
                     break;
                     default:
@@ -325,7 +314,6 @@ namespace gbweb
         {
             try
             {
-                ScheduledRecording Rec = new ScheduledRecording();
                 DateTime startTime = programme.getStartTime();
                 DateTime endTime = programme.getEndTime();
                 switch (dayType)
@@ -338,7 +326,7 @@ namespace gbweb
                         {
                             DayOfWeeks = DayOfWeeks | (Day)days[idx];
                         }
-                        Rec = scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
+                        scheduleHelper.SheduleRecording(programme.getChannelOID(), startTime,
                                                         endTime, null, ScheduledRecording.REPEATING, Keep_All_Recordings, programme.getTitle(), (int)quality, keepnumRecordings, (int)DayOfWeeks);
                         break;
                     default:
