@@ -147,9 +147,8 @@ namespace gbweb {
 						// each checkbox name.
 						Programme programme = schedule.GetProgrammeByOID(
 							int.Parse(key.Substring(4)));
-            Schedule programmeSchedule = Global.Schedule;
-            bool recorded = programmeSchedule.ScheduleOnce(programme, qual);
-            Channel channel = programmeSchedule.GetChannelByOID(programme.getChannelOID());
+            schedule.ScheduleOnce(programme, qual);
+            Channel channel = schedule.GetChannelByOID(programme.getChannelOID());
 
 						// The entry is stored as "OID@description". SearchForEpisode splits it on
 						// '@' to test the OID against the known recordings.
@@ -165,20 +164,20 @@ namespace gbweb {
 			} else {
         // Keyed by "channelOID:title", so one series is set up per show per channel. Ticking three
         // episodes of the same show on the same channel schedules it only once.
-        HybridDictionary X = new HybridDictionary();
+        HybridDictionary scheduledSeries = new HybridDictionary();
 
 				foreach (string key in Request.Params.Keys)	{
 					if (key.StartsWith("item")) {
 						Programme programme = schedule.GetProgrammeByOID(
 							int.Parse(key.Substring(4)));
-            string tempParameters = programme.getChannelOID() + ":" + programme.getTitle();
+            string seriesKey = programme.getChannelOID() + ":" + programme.getTitle();
 
-            if (!X.Contains(tempParameters)) {
+            if (!scheduledSeries.Contains(seriesKey)) {
               int keepCount = 0;
 
               // A keep count that is blank or not a number becomes 0.
               try {
-                if (this.keepRecordings.Text.ToString() != null) {
+                if (this.keepRecordings.Text != null) {
                   keepCount = Convert.ToInt32(this.keepRecordings.Text);
                 } else {
                   keepCount = 0;
@@ -187,13 +186,11 @@ namespace gbweb {
                 keepCount = 0;
               }
 
-              Schedule programmeSchedule = Global.Schedule;
-
               if (this.radioTime.SelectedValue == "thisTime")	{
                 if (this.radioDay.SelectedValue == "anyDay") {
-                  bool recorded = programmeSchedule.ScheduleThisTime(programme, qual, Schedule.DayType.SheduleAnyDay, keepCount);
+                  schedule.ScheduleThisTime(programme, qual, Schedule.DayType.SheduleAnyDay, keepCount);
                 } else if (this.radioDay.SelectedValue == "thisDay") {
-                  bool recorded = programmeSchedule.ScheduleThisTime(programme, qual, Schedule.DayType.SheduleThisDay, keepCount);
+                  schedule.ScheduleThisTime(programme, qual, Schedule.DayType.SheduleThisDay, keepCount);
                 } else {
                   // Days come from the text of the selected items. Text that matches no day name
                   // is skipped, so the list may be empty.
@@ -212,13 +209,13 @@ namespace gbweb {
                       }
                     }
                   }
-                  bool recorded = programmeSchedule.ScheduleThisTime(programme, qual, Schedule.DayType.SheduleSpecificDays, keepCount, days);
+                  schedule.ScheduleThisTime(programme, qual, Schedule.DayType.SheduleSpecificDays, keepCount, days);
                 }
               } else {
                 if (this.radioDay.SelectedValue == "anyDay") {
-                  bool recorded = programmeSchedule.ScheduleAnyTime(programme, qual, Schedule.DayType.SheduleAnyDay, keepCount);
+                  schedule.ScheduleAnyTime(programme, qual, Schedule.DayType.SheduleAnyDay, keepCount);
                 } else if (this.radioDay.SelectedValue == "thisDay") {
-                  bool recorded = programmeSchedule.ScheduleAnyTime(programme, qual, Schedule.DayType.SheduleThisDay, keepCount);
+                  schedule.ScheduleAnyTime(programme, qual, Schedule.DayType.SheduleThisDay, keepCount);
                 } else {
                   ArrayList days = new ArrayList();
 
@@ -235,15 +232,15 @@ namespace gbweb {
                       }
                     }
                   }
-                  bool recorded = programmeSchedule.ScheduleAnyTime(programme, qual, Schedule.DayType.SheduleSpecificDays, keepCount, days);
+                  schedule.ScheduleAnyTime(programme, qual, Schedule.DayType.SheduleSpecificDays, keepCount, days);
                 }
               }
             
               // Recorded as handled whatever the schedule call returned. Failures are found later
               // by looking for the OID among the known recordings.
-              X.Add(tempParameters, programme);
+              scheduledSeries.Add(seriesKey, programme);
 
-              Channel channel = programmeSchedule.GetChannelByOID(programme.getChannelOID());
+              Channel channel = schedule.GetChannelByOID(programme.getChannelOID());
 
               this.Recordings.Items.Add(
                 programme.getOID() + "@" + 
