@@ -31,8 +31,7 @@ namespace gbweb
 			if (!Page.IsPostBack)
 			{
 				Schedule sh = Global.Schedule;
-				GBPVR.Public.Programme prog = null;
-				prog = sh.GetProgrammeByOID(int.Parse(Request.Params["id"]));
+				GBPVR.Public.Programme prog = sh.GetProgrammeByOID(int.Parse(Request.Params["id"]));
 				showTitle.Text = Server.HtmlEncode(prog.getTitle());
 				programUniqueIdentifier = prog.getUniqueProgrammeIdentifier();
 				showSubTitle.Text = Server.HtmlEncode(prog.getSubTitle());

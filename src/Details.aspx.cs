@@ -269,7 +269,7 @@ namespace gbweb
 				// schedule.
 				if (radioTime.SelectedValue == "once")
 				{
-					success = Global.Schedule.ScheduleOnce(prog,qual);
+					success = sh.ScheduleOnce(prog,qual);
 					if(success)
 					{
 						// A reported success counts only if the programme's OID then appears among
@@ -285,7 +285,7 @@ namespace gbweb
 					int max = 0;
 					try
 					{
-						if (keepRecordings.Text.ToString() != null)
+						if (keepRecordings.Text != null)
 							max = Convert.ToInt32(keepRecordings.Text);
 						else
 							max = 0;
@@ -294,7 +294,6 @@ namespace gbweb
 					{
 						max=0;
 					}
-					Schedule recurringSchedule = Global.Schedule;
 					// "thisTime" keeps the programme's time slot, and any other value allows any
 					// time. The day choice can be anyDay, thisDay or the checked days.
 					if (radioTime.SelectedValue == "thisTime")
@@ -302,10 +301,10 @@ namespace gbweb
 						// In this branch, success comes from the call result alone, with no
 						// known-recordings check.
 						if (radioDay.SelectedValue == "anyDay")
-							success = recurringSchedule.ScheduleThisTime(prog, qual, Schedule.DayType.SheduleAnyDay, max);
+							success = sh.ScheduleThisTime(prog, qual, Schedule.DayType.SheduleAnyDay, max);
 						else if (radioDay.SelectedValue == "thisDay")
 						{
-							success = recurringSchedule.ScheduleThisTime(prog, qual, Schedule.DayType.SheduleThisDay, max);
+							success = sh.ScheduleThisTime(prog, qual, Schedule.DayType.SheduleThisDay, max);
 							if(success)
 							{
 								IDictionary Recordings = sh.LoadKnownRecordings();
@@ -331,7 +330,7 @@ namespace gbweb
 										case "Saturday": days.Add(Schedule.Day.Saturday); break;
 										case "Sunday": days.Add(Schedule.Day.Sunday); break;
 									}
-							success = recurringSchedule.ScheduleThisTime(prog, qual, Schedule.DayType.SheduleSpecificDays, max, days);
+							success = sh.ScheduleThisTime(prog, qual, Schedule.DayType.SheduleSpecificDays, max, days);
 							if(success)
 							{
 								IDictionary Recordings = sh.LoadKnownRecordings();
@@ -344,7 +343,7 @@ namespace gbweb
 					{
 						if (radioDay.SelectedValue == "anyDay")
 						{
-							success = recurringSchedule.ScheduleAnyTime(prog, qual, Schedule.DayType.SheduleAnyDay, max);
+							success = sh.ScheduleAnyTime(prog, qual, Schedule.DayType.SheduleAnyDay, max);
 							if(success)
 							{
 								IDictionary Recordings = sh.LoadKnownRecordings();
@@ -354,7 +353,7 @@ namespace gbweb
 						}
 						else if (radioDay.SelectedValue == "thisDay")
 						{
-							success = recurringSchedule.ScheduleAnyTime(prog, qual, Schedule.DayType.SheduleThisDay, max);
+							success = sh.ScheduleAnyTime(prog, qual, Schedule.DayType.SheduleThisDay, max);
 							if(success)
 							{
 								IDictionary Recordings = sh.LoadKnownRecordings();
@@ -378,7 +377,7 @@ namespace gbweb
 										case "Saturday": days.Add(Schedule.Day.Saturday); break;
 										case "Sunday": days.Add(Schedule.Day.Sunday); break;
 									}
-							success = recurringSchedule.ScheduleAnyTime(prog, qual, Schedule.DayType.SheduleSpecificDays, max, days);
+							success = sh.ScheduleAnyTime(prog, qual, Schedule.DayType.SheduleSpecificDays, max, days);
 							if(success)
 							{
 								IDictionary Recordings = sh.LoadKnownRecordings();
