@@ -82,7 +82,7 @@ namespace gbweb.classes
             {
                 // Type 0 with no programme is shown as a manual recording, with no link and no
                 // IMDB or Netflix links.
-                if (scheduledRecording.getRecordingType() == 0)
+                if (scheduledRecording.getRecordingType() == Public.RecordingType.RECORDINGTYPE_SINGLESHOT)
                 {
                     if (programme == null)
                     {
@@ -137,26 +137,26 @@ namespace gbweb.classes
                 }
                 if (Syssettings.showGenre != "noGenre")
                 {
-                    ArrayList lstGenre1 = programme.getGenreList();
+                    ArrayList genres = programme.getGenreList();
                     // BinarySearch finds entries only if the genre list is sorted in
                     // case-insensitive order. Each loop searches again after every removal, so all
                     // "unknown" and empty entries go.
-                    int genreID = lstGenre1.BinarySearch("unknown", new CaseInsensitiveComparer());
+                    int genreID = genres.BinarySearch("unknown", new CaseInsensitiveComparer());
                     while (genreID > -1)
-                    { lstGenre1.RemoveAt(genreID); genreID = lstGenre1.BinarySearch("unknown", new CaseInsensitiveComparer()); }
-                    int emptyID = lstGenre1.BinarySearch(string.Empty, new CaseInsensitiveComparer());
+                    { genres.RemoveAt(genreID); genreID = genres.BinarySearch("unknown", new CaseInsensitiveComparer()); }
+                    int emptyID = genres.BinarySearch(string.Empty, new CaseInsensitiveComparer());
                     while (emptyID > -1)
-                    { lstGenre1.RemoveAt(emptyID); emptyID = lstGenre1.BinarySearch(string.Empty, new CaseInsensitiveComparer()); }
-                    if (lstGenre1.Count > 0)
+                    { genres.RemoveAt(emptyID); emptyID = genres.BinarySearch(string.Empty, new CaseInsensitiveComparer()); }
+                    if (genres.Count > 0)
                     {
                         // Each extra-info item gets a preceding <br> only when something is
                         // already there, so the block never starts with a break.
                         if (moreInfo.Length > 0)
                             moreInfo += "<br>";
                         if (Syssettings.showGenre == "allGenre")
-                            moreInfo += "Genre" + (lstGenre1.Count > 1 ? "s" : string.Empty) + ": " + Server.HtmlEncode(string.Join(", ", (string[])(lstGenre1.ToArray(typeof(string)))));
+                            moreInfo += "Genre" + (genres.Count > 1 ? "s" : string.Empty) + ": " + Server.HtmlEncode(string.Join(", ", (string[])(genres.ToArray(typeof(string)))));
                         else
-                            moreInfo += "Genre: " + Server.HtmlEncode((string)lstGenre1[0]);
+                            moreInfo += "Genre: " + Server.HtmlEncode((string)genres[0]);
                     }
                 }
                 if (zapTools)
@@ -175,7 +175,7 @@ namespace gbweb.classes
                                 {
                                     if (moreInfo.Length > 0)
                                         moreInfo += "<br>";
-                                    moreInfo += " Movie Release Year: " + Server.HtmlEncode(ProgramInfo[0].ToString()) ;
+                                    moreInfo += " Movie Release Year: " + Server.HtmlEncode(ProgramInfo[0]) ;
                                 }
                                 if ((Syssettings.showStarRating) && (ProgramInfo[2] != "none"))
                                 {
@@ -234,19 +234,19 @@ namespace gbweb.classes
             {
                 switch (scheduledRecording.getRecordingStatus())
                 {
-                    case 0:
+                    case Public.RecordingStatus.RECORDINGSTATUS_PENDING:
                         colShow.CssClass = "pending";
                         break;
-                    case 1:
+                    case Public.RecordingStatus.RECORDINGSTATUS_INPROGRESS:
                         colShow.CssClass = "inprogress";
                         break;
-                    case 2:
+                    case Public.RecordingStatus.RECORDINGSTATUS_AVAILABLE:
                         colShow.CssClass = "available";
                         break;
-                    case 3:
+                    case Public.RecordingStatus.RECORDINGSTATUS_FAILED:
                         colShow.CssClass = "failed";
                         break;
-                    case 5:
+                    case Public.RecordingStatus.RECORDINGSTATUS_CONFLICT:
                         colShow.CssClass = "conflict";
                         break;
                     default:   
