@@ -23,7 +23,7 @@ namespace gbweb
 			if (item == null) {
 				item = new ListItem(text, value.ToString());
 				recordingTypes.Items.Add(item);
-				item.Selected = ((recordingTypeFilter & itemValue) == 0) ? false : true;
+				item.Selected = (recordingTypeFilter & itemValue) != 0;
 			} else {
 				if (item.Selected)
 					recordingTypeFilter = (recordingTypeFilter | itemValue);
@@ -36,7 +36,7 @@ namespace gbweb
 		{
 			// read the recording type settings
 			HttpCookie typeCookie = Request.Cookies["recordingTypeFilter"];
-			int recordingTypeFilter = (typeCookie == null ? 0xFFFF - (1<<6) : Convert.ToInt32(typeCookie.Value));
+			int recordingTypeFilter = (typeCookie == null ? 0xFFFF - (1 << RecordingStatus.RECORDINGSTATUS_DELETED) : Convert.ToInt32(typeCookie.Value));
 			checkRecordingType( ref recordingTypeFilter, "Pending",		RecordingStatus.RECORDINGSTATUS_PENDING);
 			checkRecordingType( ref recordingTypeFilter, "In Progress", RecordingStatus.RECORDINGSTATUS_INPROGRESS);
 			checkRecordingType( ref recordingTypeFilter, "Available",	RecordingStatus.RECORDINGSTATUS_AVAILABLE);
@@ -51,8 +51,8 @@ namespace gbweb
 
 			// read the current sort order setting
 			HttpCookie sortCookie = Request.Cookies["sortOrder"];
-			string sortCooStr = sortCookie == null ? "datetime,channel,title,status" : sortCookie.Value.Trim(',');
-			ArrayList sortCook = new ArrayList(sortCooStr.Split(','));
+			string sortOrder = sortCookie == null ? "datetime,channel,title,status" : sortCookie.Value.Trim(',');
+			ArrayList sortKeys = new ArrayList(sortOrder.Split(','));
 
 			// Param direct from html
 			String newSortKey = Request["sort"];
@@ -60,31 +60,31 @@ namespace gbweb
 			// if there is a sort key, the value is new
 			if (newSortKey != null) {
 				// if this sort key is already in the list
-				if (sortCook.Contains(newSortKey)) {
+				if (sortKeys.Contains(newSortKey)) {
 					// if the sort key is already the first key
-					if (sortCook[0].ToString() == newSortKey) {
+					if (sortKeys[0].ToString() == newSortKey) {
 						// delete the key from it's current position
-						sortCook.Remove(newSortKey);
+						sortKeys.Remove(newSortKey);
 						// insert the reverse sort key into the first position
-						sortCook.Insert(0, newSortKey + " desc");
+						sortKeys.Insert(0, newSortKey + " desc");
 
 					// the new sort key was already in there somewhere
 					}
 					else {
 						// delete the key from it's current position
-						sortCook.Remove(newSortKey);
+						sortKeys.Remove(newSortKey);
 						// insert this key into the first position
-						sortCook.Insert(0, newSortKey);
+						sortKeys.Insert(0, newSortKey);
 					}
 				} else {
-					sortCook.Remove(newSortKey + " desc");		// may be in there as descending
-					sortCook.Insert(0, newSortKey);
+					sortKeys.Remove(newSortKey + " desc");		// may be in there as descending
+					sortKeys.Insert(0, newSortKey);
 				}
 			}
 
 			// save the new sort order
-			sortCooStr = String.Join(",", (String[])sortCook.ToArray(typeof(string)));
-			sortCookie = new HttpCookie("sortOrder", sortCooStr);
+			sortOrder = String.Join(",", (String[])sortKeys.ToArray(typeof(string)));
+			sortCookie = new HttpCookie("sortOrder", sortOrder);
 			sortCookie.Expires = DateTime.Now.AddYears(1);
 			Response.Cookies.Add(sortCookie);
 
@@ -127,23 +127,23 @@ namespace gbweb
 			// create the column header
 			TableRow headerRow = new TableRow();
 			TableCell headerStatus = new TableCell();
-			headerStatus.Text = "<a href=\"?sort=status\"><b>Status</b></a>" + getSortDescription(sortCook[0], "status");
+			headerStatus.Text = "<a href=\"?sort=status\"><b>Status</b></a>" + getSortDescription(sortKeys[0], "status");
 			headerStatus.CssClass = "header";
 			headerStatus.Width = 150;
 			headerStatus.Wrap = false;
 			headerRow.Cells.Add(headerStatus);
 			TableCell headerDate = new TableCell();
-			headerDate.Text = "<a href=\"?sort=datetime\">Air Date</a>" + getSortDescription(sortCook[0], "datetime");
+			headerDate.Text = "<a href=\"?sort=datetime\">Air Date</a>" + getSortDescription(sortKeys[0], "datetime");
 			headerDate.CssClass = "header";
 			headerDate.Wrap = false;
 			headerRow.Cells.Add(headerDate);
 			TableCell headerChannel = new TableCell();
-			headerChannel.Text = "<a href=\"?sort=channel\">Channel</a>" + getSortDescription(sortCook[0], "channel");
+			headerChannel.Text = "<a href=\"?sort=channel\">Channel</a>" + getSortDescription(sortKeys[0], "channel");
 			headerChannel.CssClass = "header";
 			headerChannel.Wrap = false;
 			headerRow.Cells.Add(headerChannel);
 			TableCell headerShow = new TableCell();
-			headerShow.Text = "<a href=\"?sort=title\">Show</a>" + getSortDescription(sortCook[0], "title");
+			headerShow.Text = "<a href=\"?sort=title\">Show</a>" + getSortDescription(sortKeys[0], "title");
 			headerShow.CssClass = "header";
 			headerShow.Wrap = false;
 			headerRow.Cells.Add(headerShow);
@@ -151,7 +151,7 @@ namespace gbweb
 
 			// sort the recordings
 			if (recordings is ArrayList) {
-				((ArrayList)recordings).Sort(new RecordingComparer(sortCook, this.channelCache));
+				((ArrayList)recordings).Sort(new RecordingComparer(sortKeys, this.channelCache));
 			}
 
 			foreach(ScheduledRecording recording in recordings) {
