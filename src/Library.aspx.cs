@@ -25,9 +25,7 @@ namespace gbweb
 		// Reverse map virtual path to physical path
 		static public String GetRealPath(String vpath)
 		{
-			string path = vpath;
-
-			string[] parts = path.Split(new char[] { '/' }, 3);
+			string[] parts = vpath.Split(new char[] { '/' }, 3);
 			string mode = CultureInfo.CurrentUICulture.TextInfo.ToTitleCase(parts[0]);
 
 			Hashtable libraryDirs = (Hashtable)HttpContext.Current.Session[mode + "LibraryDirectories"];
@@ -105,7 +103,7 @@ namespace gbweb
 
 			string[] url = path.Split(new char[] { '/' }, 3);
 			Mode = CultureInfo.CurrentUICulture.TextInfo.ToTitleCase(url[0]);
-			Regex musicRegex = GetRegex(Mode);
+			Regex mediaRegex = GetRegex(Mode);
 			header.ActiveTab = Mode.ToLower() + "library";
 			
 			string containerPath = GetRealPath(path);
@@ -157,7 +155,7 @@ namespace gbweb
 				joinPath += '/';
 
 			TableCell field;
-			foreach ( String file in allowedDirectories )
+			foreach ( String folder in allowedDirectories )
 			{
 				TableRow newRow = new TableRow();
 				newRow.CssClass = "tbg";
@@ -165,15 +163,15 @@ namespace gbweb
 				field = new TableCell();
 				field.VerticalAlign = VerticalAlign.Top;
 				field.CssClass = "folder";
-				if ( file != ".." )
-					containerPath = joinPath + file;
+				if ( folder != ".." )
+					containerPath = joinPath + folder;
 				else
 				{
 					containerPath = String.Join("/", url);
 					containerPath = containerPath.Substring(0, containerPath.LastIndexOf("/"));
 				}
 
-				field.Text = @"<a href=""?path=" + Server.UrlEncode(containerPath).Replace("%2f", "/") + @""" >[" + Server.HtmlEncode(file) + @"]</a>";
+				field.Text = @"<a href=""?path=" + Server.UrlEncode(containerPath).Replace("%2f", "/") + @""" >[" + Server.HtmlEncode(folder) + @"]</a>";
 				newRow.Cells.Add(field);
 
 				libraryView.Rows.Add(newRow);
@@ -186,7 +184,7 @@ namespace gbweb
 			
 			foreach ( String file in allowedFiles )
 			{
-				if ( musicRegex.IsMatch(file) )
+				if ( mediaRegex.IsMatch(file) )
 				{
 					playAlbum.Visible = true;
 
