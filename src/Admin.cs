@@ -65,10 +65,9 @@ namespace gbweb
 				txtMinuteInterval.Value = guideParams.minuteInterval.ToString();
 				txtMinuteSlice.Value = guideParams.minuteSlice.ToString();
 				txtTimelineRepeat.Value = guideParams.timelineRepeat.ToString();
-				dropdownRecordingQuality.SelectedValue = guideParams.recordingQuality.ToString();
+				dropdownRecordingQuality.SelectedValue = guideParams.recordingQuality;
 				if( dropdownThemes.Items.FindByValue(guideParams.theme) != null )
 				    dropdownThemes.SelectedValue = guideParams.theme;
-				showDescription.Checked = guideParams.showDescription;
 				showDescription.Checked = guideParams.showDescription;
 				showSubtitle.Checked = guideParams.showSubtitle;
 				showGenre.SelectedValue = guideParams.showGenre;

@@ -181,7 +181,7 @@ namespace gbweb
 
             Response.Clear();
 
-            if (!direct && forcedownload != false)
+            if (!direct && forcedownload)
             {
                 //playlist file
 

@@ -13,7 +13,7 @@ using System.Web.UI.HtmlControls;
 namespace gbweb
 {
 	/// <summary>
-	/// Summary description for Download.
+	/// Summary description for PublicDownload.
 	/// </summary>
 	public class PublicDownload : System.Web.UI.Page
 	{
@@ -28,7 +28,7 @@ namespace gbweb
 			{
 				try
 				{
-					rid = (int) Deseralize(Request.Params["rid"]);
+					rid = (int) Deserialize(Request.Params["rid"]);
 				}
 				catch
 				{
@@ -43,7 +43,7 @@ namespace gbweb
 			{
 				try
 				{
-					customPath = (string) Deseralize(Request.Params["path"]);
+					customPath = (string) Deserialize(Request.Params["path"]);
 				}
 				catch
 				{
@@ -95,7 +95,7 @@ namespace gbweb
 			return Encoding.ASCII.GetString(ms.ToArray()).Replace('+', '-').Replace('/', '_').Replace('=', '*');
 		}
 
-		public static object Deseralize( string input )
+		public static object Deserialize( string input )
 		{
 			LosFormatter fmt = new LosFormatter(enableMac: true, macKeyModifier: macKeyModifier);
 			MemoryStream ms = new MemoryStream(Encoding.ASCII.GetBytes(input.Replace('-', '+').Replace('_', '/').Replace('*','=')));
