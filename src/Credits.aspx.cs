@@ -58,7 +58,7 @@ namespace gbweb
 				if (zapInitialize)
 				{
 					if (ZapTools.IsRepeat(prog.getUniqueProgrammeIdentifier())) description += "<br><B>  (Repeat)</B>";
-					ArrayList al = ZapTools.GetCast( prog.getUniqueProgrammeIdentifier() );
+					ArrayList castList = ZapTools.GetCast( prog.getUniqueProgrammeIdentifier() );
 					
 					// The database is closed as soon as the cast is read, because the table
 					// building below needs no more lookups.
@@ -66,7 +66,7 @@ namespace gbweb
 
 					// The table is built only when cast entries exist. Otherwise a single "No
 					// Credits Available" cell replaces it.
-					if (al.Count > 0)
+					if (castList.Count > 0)
 					{
 						ArrayList actorList = new ArrayList();
 						ArrayList directorList = new ArrayList();
@@ -77,7 +77,7 @@ namespace gbweb
 						ArrayList hostList = new ArrayList();
 
 						// Crew whose role matches none of these cases is left out of the table.
-						foreach (ZapTools.Crew crew in al)
+						foreach (ZapTools.Crew crew in castList)
 						{
 							switch (crew.Role)
 							{

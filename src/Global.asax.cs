@@ -108,12 +108,12 @@ namespace gbweb
 		{
 			if (base.Request.UserLanguages != null) 
 			{
-				Thread Thread = Thread.CurrentThread;
+				Thread thread = Thread.CurrentThread;
 				foreach (string Lang in base.Request.UserLanguages) 
 				{ 
 					try 
 					{
-						Thread.CurrentCulture = new CultureInfo(Lang.Split(";".ToCharArray(), 2)[0]);
+						thread.CurrentCulture = new CultureInfo(Lang.Split(";".ToCharArray(), 2)[0]);
 					} 
 					catch 
 					{ 
@@ -121,7 +121,7 @@ namespace gbweb
 					} 
 					break;
 				}
-				Thread.CurrentUICulture = Thread.CurrentCulture;
+				thread.CurrentUICulture = thread.CurrentCulture;
 			}
 		}
 

@@ -297,7 +297,7 @@ namespace gbweb
 					{
 						ScheduledRecording recording = null;
 						if (recordings.Contains(programme.getOID()))
-							recording = ((ScheduledRecording)recordings[programme.getOID()]);
+							recording = (ScheduledRecording)recordings[programme.getOID()];
 						pd.FillProgrammeDisplay(Server, programmeCell, programme, recording, true);
 
 						++i;

@@ -284,8 +284,8 @@ namespace gbweb
 
 			if ( lastProgrammeTime != DateTime.MinValue )
 			{
-				TimeSpan xTimeDifference = lastProgrammeTime.Subtract(DateTime.Today);
-				return "You have guide data until " + lastProgrammeTime.ToShortDateString() + " (" + xTimeDifference.TotalDays.ToString("0") + " days)";
+				TimeSpan timeDifference = lastProgrammeTime.Subtract(DateTime.Today);
+				return "You have guide data until " + lastProgrammeTime.ToShortDateString() + " (" + timeDifference.TotalDays.ToString("0") + " days)";
 			}
 			else
 				throw new DataException();

@@ -118,8 +118,8 @@ namespace gbweb
         /// </summary>
         public override ScheduledRecording GetScheduledRecordingByOID(int oid)
         {
-            IList CSR = scheduleHelper.LoadRecordingSchedule();
-            foreach (ScheduledRecording SR in CSR)
+            IList recordings = scheduleHelper.LoadRecordingSchedule();
+            foreach (ScheduledRecording SR in recordings)
             {
                 if (SR.getOID() == oid)
                 { return SR; }
